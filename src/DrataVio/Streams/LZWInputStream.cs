@@ -115,11 +115,13 @@ namespace DrataVio.Streams
                     throw new System.IO.InvalidDataException("Invalid LZW code: " + pcode);
                 s[0] = pcode;
                 outbuf.write(s[0]);
+                size = 0;
                 start = false;
             }
             if (pcode >= 0)
             {
-                size = 0;
+                // s[size] still holds the first byte of the last string written, which a code for
+                // the entry being made needs, also when it is the first code of a later call.
                 bool flag;
                 do
                 {

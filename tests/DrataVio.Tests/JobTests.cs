@@ -1,0 +1,305 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using DrataVio.Streams;
+using ExcelDna.Integration;
+using Xunit;
+
+namespace DrataVio.Tests
+{
+    /// <summary>
+    /// The jobs of ../shared/JOBS.md and the rules they rest on, through one Controller shared by
+    /// the whole run, in the order of the names.
+    /// </summary>
+    [TestCaseOrderer("DrataVio.Tests.ByName", "DrataVio.Tests")]
+    public class JobTests : IClassFixture<RtdFixture>
+    {
+        private readonly RtdFixture rtd;
+
+        public JobTests(RtdFixture fixture)
+        {
+            rtd = fixture;
+        }
+
+        private int Topic(string symbol, string field, object first = null)
+        {
+            object value;
+            int topic = rtd.Sheet.Add(symbol, field, out value);
+            Assert.Equal(first ?? "Queued", value);
+            rtd.Topics[field + "@" + symbol] = topic;
+            return topic;
+        }
+
+        [Fact]
+        public void A01_HeartbeatKeepsTheServerAlive()
+        {
+            Assert.Equal(1, rtd.Controller.Heartbeat());
+        }
+
+        [Fact]
+        public void A02_ConnectDataChecksItsParameters()
+        {
+            bool newValues = true;
+            Array one = new[] { "IBM" }, none = null, blank = new[] { " ", "LAST" };
+            Assert.Equal("Incorrect Parameters", rtd.Controller.ConnectData(900, ref one, ref newValues));
+            Assert.Equal("Incorrect Parameters", rtd.Controller.ConnectData(901, ref none, ref newValues));
+            Assert.Equal("Invalid parameters", rtd.Controller.ConnectData(902, ref blank, ref newValues));
+        }
+
+        [Fact]
+        public void A03_SnapshotFillsEveryCellOfAFieldAndTheUpdatedTicker()
+        {
+            int last = Topic("IBM", "LAST"), again = Topic("ibm", "last"), renamed = Topic("FB", "UPDATED_TICKER", "FB");
+            rtd.Sheet.WaitFor(last, 101.25);
+            rtd.Sheet.WaitFor(again, 101.25);
+            rtd.Sheet.WaitFor(renamed, "META");
+        }
+
+        [Fact]
+        public void A04_FundamentalFieldIsFetched()
+        {
+            rtd.Sheet.WaitFor(Topic("IBM", "F.PE"), 21.4);
+        }
+
+        [Fact]
+        public void A05_ConnectionStatusTurnsTrue()
+        {
+            rtd.Sheet.WaitFor(Topic("CONNECT_STATUS", "STATUS"), "TRUE");
+        }
+
+        [Fact]
+        public void A06_QuoteChangeStreamsToTheCellsWithItsTimeFormatted()
+        {
+            int time = Topic("IBM", "LTT");
+            rtd.Sheet.WaitFor(time, 153012.0);
+            rtd.WaitForStreams();
+            rtd.Post("/quote?T=IBM&L=111.5&t=101500");
+            rtd.Sheet.WaitFor(rtd.Topics["LAST@IBM"], 111.5);
+            rtd.Sheet.WaitFor(time, "10:15:00");
+        }
+
+        [Fact]
+        public void A07_NewerBuildOpensTheUpdateNoticeWithItsLink()
+        {
+            using (Dialogs dialogs = new Dialogs())
+            {
+                rtd.Server.Version = "99.0";
+                try
+                {
+                    int last = Topic("MSFT", "LAST");
+                    dialogs.WaitFor("http://localhost/DrataVio.zip");
+                    rtd.Sheet.WaitFor(last, 412.8);
+                }
+                finally
+                {
+                    rtd.Server.Version = RtdFunctions.GetRTDVersion();
+                }
+            }
+        }
+
+        [Fact]
+        public void A08_LastTopicOfATickerUnsubscribesIt()
+        {
+            int ask = Topic("IBM_C150", "ASK");
+            rtd.Sheet.WaitFor(ask, 3.15);
+            rtd.Controller.DisconnectData(ask);
+            Wait.Until(() => rtd.Requests().Contains("/unsubscribe?TICKERS=IBM_C150"), "the unsubscribe request");
+        }
+
+        [Fact]
+        public void A09_LoggingWritesTheLogFile()
+        {
+            Assert.Contains("In RTD Constructor", File.ReadAllText(Path.Combine(rtd.DeploymentDir, "RTDLogFile.txt")));
+        }
+
+        [Fact]
+        public void A10_LoggerWritesOnlyWhenEnabledWithOne()
+        {
+            string log = Path.Combine(rtd.DeploymentDir, "RTDLogFile.txt");
+            rtd.SetConf("LoggingEnabled", "true");
+            Logger.init();
+            Logger.Log("not written");
+            Assert.Equal("", File.ReadAllText(log));
+            rtd.SetConf("LoggingEnabled", "1");
+            Logger.init();
+            Logger.Log("written");
+            Assert.Contains("written", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void A11_SettingsAreStoredAndARefusedSignInShowsItsMessage()
+        {
+            string peltavel = Path.Combine(rtd.DeploymentDir, "peltavel.xml");
+            string session = File.ReadAllText(peltavel);
+            using (Dialogs dialogs = new Dialogs())
+            {
+                RtdFunctions.SetProxy("FALSE", "TRUE", "FALSE", "", "", "demo", "wrong", "", "");
+                dialogs.WaitFor("Please Log-in into EQ+/RTD in order to start RTD server.");
+                Wait.Until(() => !Controller.reconnectNeeded, "reconnect to end");
+                Assert.False(UserConfigurationBean.getInstance().LoggedIn);
+                Assert.Equal(session, File.ReadAllText(peltavel));
+
+                RtdFunctions.SetProxy("FALSE", "TRUE", "FALSE", "10.0.0.1", "3128", "demo", "secret", "pw", "pu");
+                rtd.WaitForStreams();
+            }
+            Assert.True(UserConfigurationBean.getInstance().LoggedIn);
+            Assert.StartsWith("SESSION_ID=", File.ReadAllText(peltavel));
+            Assert.NotEqual(session, File.ReadAllText(peltavel));
+            RtdFunctions.SetThrottleValue(7);
+            Assert.Equal(7, RtdFunctions.GetThrottleValue());
+            Assert.Equal(new object[] { "demo", "secret", "10.0.0.1", "3128", "pu", "pw", "FALSE", "TRUE", "FALSE" },
+                new object[] { RtdFunctions.GetUserName(), RtdFunctions.GetPassword(), RtdFunctions.GetProxyIP(), RtdFunctions.GetProxyPort(),
+                    RtdFunctions.GetProxyUserName(), RtdFunctions.GetProxyPassword(), RtdFunctions.GetProxySetting(), RtdFunctions.GetLoginSetting(),
+                    RtdFunctions.GetProxyLoginSetting() });
+            string conf = File.ReadAllText(rtd.ConfFile);
+            Assert.Contains("password=c2VjcmV0", conf);
+            Assert.Contains("proxyPassword=cHc=", conf);
+        }
+
+        [Fact]
+        public void A12_ReconnectSignsInAgainAndRefillsTheCells()
+        {
+            int last = rtd.Topics["LAST@IBM"];
+            int signIns = rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL"));
+            using (Dialogs dialogs = new Dialogs())
+            {
+                rtd.Sheet.Cells[last] = null;
+                RtdFunctions.RequestReconnect();
+                RtdFunctions.RequestReconnect();
+                dialogs.WaitFor("Already in Reconnecting state.");
+                rtd.WaitForStreams();
+            }
+            Assert.Equal(signIns + 1, rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL")));
+            rtd.Sheet.WaitFor(last, 111.5);
+        }
+
+        [Fact]
+        public void A13_ProxyCarriesEveryRequestWithItsCredentials()
+        {
+            int port = RtdFixture.FreePort();
+            string dir = Path.Combine(rtd.DeploymentDir, "proxy");
+            Directory.CreateDirectory(dir);
+            File.WriteAllLines(Path.Combine(dir, "tinyproxy.conf"), new[]
+            {
+                "Port " + port, "Listen 127.0.0.1", "Allow 127.0.0.1", "Timeout 600", "MaxClients 50",
+                "BasicAuth pu pw", "LogLevel Connect", "LogFile \"" + Path.Combine(dir, "tinyproxy.log") + "\""
+            });
+            rtd.Proxy = Process.Start(new ProcessStartInfo("tinyproxy", "-d -c " + Path.Combine(dir, "tinyproxy.conf")) { UseShellExecute = false });
+            Wait.Until(() => File.Exists(Path.Combine(dir, "tinyproxy.log")), "tinyproxy to start");
+            // Requests to localhost never use a proxy, so the add-in reaches the server as quotes.test.
+            rtd.SetConf("validateAPI", "http://quotes.test:" + rtd.Server.Port + "/validate");
+            rtd.SetConf("domain", "http://quotes.test:" + rtd.Server.Port + "/");
+            using (new Dialogs())
+            {
+                RtdFunctions.SetProxy("TRUE", "TRUE", "TRUE", "127.0.0.1", port.ToString(), "demo", "secret", "pw", "pu");
+                rtd.WaitForStreams();
+            }
+            rtd.Post("/quote?T=IBM&L=222.5");
+            rtd.Sheet.WaitFor(rtd.Topics["LAST@IBM"], 222.5);
+            string log = File.ReadAllText(Path.Combine(dir, "tinyproxy.log"));
+            Assert.Contains("POST http://quotes.test:" + rtd.Server.Port + "/validate?STREAMERTYPE=ALL", log);
+            Assert.Contains("POST http://quotes.test:" + rtd.Server.Port + "/snap", log);
+            // Each request shows twice, before and after the proxy asks for credentials.
+            Assert.Equal(5, log.Split('\n').Where(l => l.Contains("GET http://quotes.test:")).Select(l => l.Substring(l.IndexOf("GET "))).Distinct().Count());
+        }
+
+        [Fact]
+        public void A14_AddInLoadTurnsAFunctionsExceptionIntoCellText()
+        {
+            new AsyncTestAddIn().AutoOpen();
+            rtd.SetConf("throttleValue", "many");
+            try
+            {
+                object cell;
+                try { cell = RtdFunctions.GetThrottleValue(); }
+                catch (Exception e) { cell = ExcelIntegration.HandleUnhandledException(e); }
+                Assert.StartsWith("!!! EXCEPTION: System.FormatException", (string)cell);
+            }
+            finally
+            {
+                rtd.SetConf("throttleValue", "3");
+            }
+        }
+
+        [Fact]
+        public void A15_ComAddInKeepsWhatOfficeHandsIt()
+        {
+            Connect connect = new Connect();
+            object application = new object(), addIn = new object();
+            Array custom = new object[0];
+            connect.OnConnection(application, default(Extensibility.ext_ConnectMode), addIn, ref custom);
+            Assert.Same(application, typeof(Connect).GetField("applicationObject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connect));
+            Assert.Same(addIn, typeof(Connect).GetField("addinInstance", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connect));
+        }
+
+        [Fact]
+        public void A16_ExecuteApiStopsOn401AndTriesTwiceWhenUnreachable()
+        {
+            int port = RtdFixture.FreePort(), hits = 0;
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:" + port + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        Interlocked.Increment(ref hits);
+                        context.Response.StatusCode = context.Request.Url.AbsolutePath == "/ok" ? 200 : 401;
+                        context.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            string denied = "http://localhost:" + port + "/denied";
+            NetworkController network = new NetworkController();
+            using (Dialogs dialogs = new Dialogs())
+            {
+                Assert.Null(network.executeAPI(denied));
+                Assert.Equal(1, hits);
+                dialogs.WaitFor("Session Expired. Please re-login." + denied);
+                Assert.Null(network.executeAPI(denied));
+                Assert.Equal("", network.executeAPI("http://localhost:" + port + "/ok"));
+                Assert.Null(network.executeAPI(denied));
+                Wait.Until(() => dialogs.Seen.Count == 2, "the second session-expired message");
+                Thread.Sleep(300);
+                Assert.Equal(2, dialogs.Seen.Count);
+
+                string log = Path.Combine(rtd.DeploymentDir, "RTDLogFile.txt");
+                Func<int> attempts = () => File.ReadAllText(log).Split('\n').Count(l => l.Contains("web exception in execute API "));
+                int before = attempts();
+                Assert.Null(network.executeAPI("http://localhost:" + RtdFixture.FreePort() + "/"));
+                Assert.Equal(before + 2, attempts());
+                Thread.Sleep(300);
+                Assert.Equal(2, dialogs.Seen.Count);
+            }
+            listener.Close();
+        }
+
+        [Fact]
+        public void A17_StreamMessageParserMapsCodesFromTheTickerOn()
+        {
+            Queue queue = Queue.Synchronized(new Queue());
+            MethodInfo parse = typeof(RtdStreamer).GetMethod("parseStreamerMessage", BindingFlags.NonPublic | BindingFlags.Instance);
+            parse.Invoke(new RtdStreamer(queue), new object[] { "L:1|T:.TIME|zz:9|L:7|d:20261214|t:82421|T:.TIME_OP|B:2" });
+            Assert.Equal(new[] { "LAST@.TIME=7", "TRADE_DATE@.TIME=12/14/26", "LTT@.TIME=8:24:21", "BID@.TIME_OP=2" },
+                queue.ToArray().Cast<string[]>().Select(m => m[0] + "=" + m[1]).ToArray());
+        }
+
+        [Fact]
+        public void Z99_ServerTerminateUnsubscribesAllTickers()
+        {
+            rtd.Controller.ServerTerminate();
+            Assert.True(rtd.Sheet.Disconnected);
+            Wait.Until(() => rtd.Requests().Contains("/unsubscribe?TICKERS=ALL_TICKERS"), "the unsubscribe of all tickers");
+        }
+    }
+}

@@ -85,6 +85,16 @@ namespace DrataVio.Tests
         }
 
         [Fact]
+        public void A06b_LostStreamsReconnectAndResubscribe()
+        {
+            int before = rtd.Requests().Count;
+            rtd.Server.DropStreams();
+            Wait.Until(() => rtd.Requests().Skip(before).Count(r => r.StartsWith("/resubscribe")) >= 5, "the streams to reconnect");
+            rtd.Post("/quote?T=IBM&L=112.5");
+            rtd.Sheet.WaitFor(rtd.Topics["LAST@IBM"], 112.5);
+        }
+
+        [Fact]
         public void A07_NewerBuildOpensTheUpdateNoticeWithItsLink()
         {
             using (Dialogs dialogs = new Dialogs())
@@ -176,7 +186,7 @@ namespace DrataVio.Tests
                 rtd.WaitForStreams();
             }
             Assert.Equal(signIns + 1, rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL")));
-            rtd.Sheet.WaitFor(last, 111.5);
+            rtd.Sheet.WaitFor(last, 112.5);
         }
 
         [Fact]
@@ -292,6 +302,22 @@ namespace DrataVio.Tests
             parse.Invoke(new RtdStreamer(queue), new object[] { "L:1|T:.TIME|zz:9|L:7|d:20261214|t:82421|T:.TIME_OP|B:2" });
             Assert.Equal(new[] { "LAST@.TIME=7", "TRADE_DATE@.TIME=12/14/26", "LTT@.TIME=8:24:21", "BID@.TIME_OP=2" },
                 queue.ToArray().Cast<string[]>().Select(m => m[0] + "=" + m[1]).ToArray());
+        }
+
+        [Fact]
+        public void A18_SignInShowsWhyItFailed()
+        {
+            string validateAPI = RTDProperties.getInstance().get("validateAPI");
+            using (Dialogs dialogs = new Dialogs())
+            {
+                rtd.SetConf("validateAPI", "");
+                UserConfigurationBean.getInstance().handleUserSessionValidation();
+                dialogs.WaitFor("Installation Issue: Cannot find Validate API");
+                rtd.SetConf("validateAPI", "http://localhost:" + RtdFixture.FreePort() + "/validate");
+                UserConfigurationBean.getInstance().handleUserSessionValidation();
+                dialogs.WaitFor("Server Issue: No Validate API response");
+            }
+            rtd.SetConf("validateAPI", validateAPI);
         }
 
         [Fact]

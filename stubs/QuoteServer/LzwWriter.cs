@@ -1,3 +1,4 @@
+// Part of the stand-in market-data server (see QuoteServer.cs): the encoder of its LZW streams.
 using System.Collections.Generic;
 using System.IO;
 

@@ -1,3 +1,4 @@
+// Part of the stand-in market-data server (see QuoteServer.cs): its command line.
 using System;
 using System.IO;
 using System.Threading;

@@ -155,7 +155,7 @@ namespace DrataVio.Tests
                 Assert.False(UserConfigurationBean.getInstance().LoggedIn);
                 Assert.Equal(session, File.ReadAllText(peltavel));
 
-                RtdFunctions.SetProxy("FALSE", "TRUE", "FALSE", "10.0.0.1", "3128", "demo", "secret", "pw", "pu");
+                RtdFunctions.SetProxy("FALSE", "TRUE", "FALSE", "127.0.0.1", "3128", "demo", "secret", "pw", "pu");
                 rtd.WaitForStreams();
             }
             Assert.True(UserConfigurationBean.getInstance().LoggedIn);
@@ -163,7 +163,7 @@ namespace DrataVio.Tests
             Assert.NotEqual(session, File.ReadAllText(peltavel));
             RtdFunctions.SetThrottleValue(7);
             Assert.Equal(7, RtdFunctions.GetThrottleValue());
-            Assert.Equal(new object[] { "demo", "secret", "10.0.0.1", "3128", "pu", "pw", "FALSE", "TRUE", "FALSE" },
+            Assert.Equal(new object[] { "demo", "secret", "127.0.0.1", "3128", "pu", "pw", "FALSE", "TRUE", "FALSE" },
                 new object[] { RtdFunctions.GetUserName(), RtdFunctions.GetPassword(), RtdFunctions.GetProxyIP(), RtdFunctions.GetProxyPort(),
                     RtdFunctions.GetProxyUserName(), RtdFunctions.GetProxyPassword(), RtdFunctions.GetProxySetting(), RtdFunctions.GetLoginSetting(),
                     RtdFunctions.GetProxyLoginSetting() });

@@ -86,6 +86,9 @@ namespace DrataVio
             isMessageHandlerRunning = true;
             messageHandler = new Thread(handleMessage);
             messageHandler.Start();
+            // A new Controller signs in with the current settings, which meets any reconnect
+            // requested before it existed.
+            reconnectNeeded = false;
             reconnectRequestThread = new Thread(MonitorReconnectRequest);
             reconnectRequestThread.Start();
             /* To Ensure Initial Connection Status */
@@ -280,9 +283,9 @@ namespace DrataVio
                     topicIDSet.Remove(topicID);
                     // A key is "FIELD@SYMBOL", so the ticker is everything after the first '@'.
                     String ticker = topicKey.Substring(topicKey.IndexOf('@')+1);
-                    // Fundamental topics never entered m_tickerToCount, so this block is skipped
-                    // for them.
-                    if (m_tickerToCount.ContainsKey(ticker))
+                    // A key starts with its field; fundamental topics never entered
+                    // m_tickerToCount, so they leave it alone.
+                    if (!isFundamentalField(topicKey) && m_tickerToCount.ContainsKey(ticker))
                     {
                         m_tickerToCount[ticker] -= 1;
                         if (m_tickerToCount[ticker] == 0)

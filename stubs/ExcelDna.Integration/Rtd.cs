@@ -66,7 +66,8 @@ namespace ExcelDna.Integration.Rtd
         }
 
         /// <summary>
-        /// What Excel does on exit: DisconnectData for every topic, then ServerTerminate.
+        /// What Excel does on exit: DisconnectData for every topic, then ServerTerminate. An
+        /// exception from the server is written to the error output, and the shutdown goes on.
         /// </summary>
         public static void Shutdown()
         {
@@ -79,9 +80,15 @@ namespace ExcelDna.Integration.Rtd
             foreach (Server server in all)
             {
                 foreach (int topicId in server.Topics.Values)
-                    server.Instance.DisconnectData(topicId);
-                server.Instance.ServerTerminate();
+                    Call(() => server.Instance.DisconnectData(topicId));
+                Call(server.Instance.ServerTerminate);
             }
+        }
+
+        private static void Call(Action call)
+        {
+            try { call(); }
+            catch (Exception e) { Console.Error.WriteLine("RTD server call failed: " + e.GetType().FullName + ": " + e.Message); }
         }
 
         private static Type FindType(string progId)

@@ -77,7 +77,7 @@ namespace DrataVio.Tests
         public void A06_QuoteChangeStreamsToTheCellsWithItsTimeFormatted()
         {
             int time = Topic("IBM", "LTT");
-            rtd.Sheet.WaitFor(time, 153012.0);
+            rtd.Sheet.WaitFor(time, "15:30:12");
             rtd.WaitForStreams();
             rtd.Post("/quote?T=IBM&L=111.5&t=101500");
             rtd.Sheet.WaitFor(rtd.Topics["LAST@IBM"], 111.5);
@@ -120,6 +120,17 @@ namespace DrataVio.Tests
             rtd.Sheet.WaitFor(ask, 3.15);
             rtd.Controller.DisconnectData(ask);
             Wait.Until(() => rtd.Requests().Contains("/unsubscribe?TICKERS=IBM_C150"), "the unsubscribe request");
+        }
+
+        [Fact]
+        public void A08b_FundamentalTopicLeavesItsTickerSubscribed()
+        {
+            int last = rtd.Topics["LAST@MSFT"], pe = Topic("MSFT", "F.PE");
+            rtd.Sheet.WaitFor(pe, 35.2);
+            rtd.Controller.DisconnectData(pe);
+            Assert.DoesNotContain("/unsubscribe?TICKERS=MSFT", rtd.Requests());
+            rtd.Post("/quote?T=MSFT&L=415.5");
+            rtd.Sheet.WaitFor(last, 415.5);
         }
 
         [Fact]
@@ -187,6 +198,19 @@ namespace DrataVio.Tests
             }
             Assert.Equal(signIns + 1, rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL")));
             rtd.Sheet.WaitFor(last, 112.5);
+        }
+
+        [Fact]
+        public void A12b_ReconnectAskedBeforeTheServerStartedLeavesLaterOnesWorking()
+        {
+            int signIns = rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL"));
+            using (Dialogs dialogs = new Dialogs())
+            {
+                RtdFunctions.RequestReconnect();
+                rtd.WaitForStreams();
+                Assert.Empty(dialogs.Seen);
+            }
+            Assert.Equal(signIns + 1, rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL")));
         }
 
         [Fact]

@@ -46,6 +46,8 @@ namespace DrataVio.Tests
                 "throttleValue=3", "username=demo", "password=" + Controller.base64Encode("secret")
             });
             RTDProperties.disposeInstance();
+            // A reconnect asked for before the first RTD cell starts the server.
+            RtdFunctions.RequestReconnect();
             Controller = new Controller();
             Sheet = new Sheet(Controller);
             Controller.ServerStart(Sheet);

@@ -187,7 +187,7 @@ namespace DrataVio.Tests
         public void A12_ReconnectSignsInAgainAndRefillsTheCells()
         {
             int last = rtd.Topics["LAST@IBM"];
-            int signIns = rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL"));
+            int signIns = rtd.SignIns();
             using (Dialogs dialogs = new Dialogs())
             {
                 rtd.Sheet.Cells[last] = null;
@@ -196,21 +196,21 @@ namespace DrataVio.Tests
                 dialogs.WaitFor("Already in Reconnecting state.");
                 rtd.WaitForStreams();
             }
-            Assert.Equal(signIns + 1, rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL")));
+            Assert.Equal(signIns + 1, rtd.SignIns());
             rtd.Sheet.WaitFor(last, 112.5);
         }
 
         [Fact]
         public void A12b_ReconnectAskedBeforeTheServerStartedLeavesLaterOnesWorking()
         {
-            int signIns = rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL"));
+            int signIns = rtd.SignIns();
             using (Dialogs dialogs = new Dialogs())
             {
                 RtdFunctions.RequestReconnect();
                 rtd.WaitForStreams();
                 Assert.Empty(dialogs.Seen);
             }
-            Assert.Equal(signIns + 1, rtd.Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL")));
+            Assert.Equal(signIns + 1, rtd.SignIns());
         }
 
         [Fact]

@@ -72,6 +72,11 @@ namespace DrataVio.Tests
                 return Server.Requests.ToList();
         }
 
+        public int SignIns()
+        {
+            return Requests().Count(r => r.StartsWith("/validate?STREAMERTYPE=ALL"));
+        }
+
         /// <summary>Waits until a reconnect is over and the five streams of the last sign-in asked to resubscribe.</summary>
         public void WaitForStreams()
         {

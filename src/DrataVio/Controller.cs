@@ -141,14 +141,15 @@ namespace DrataVio
 
                 m_topicIDToTopicKey[topicId] = topicKey;
                 // The set is created and stored before the ID is added; the ID therefore joins the
-                // same set that handleMessage reads.
+                // same set that handleMessage reads, under the set's lock.
                 HashSet<int> topicIDSet = null;
                 if (m_topicKeyToTopicID.ContainsKey(topicKey))
                     topicIDSet = m_topicKeyToTopicID[topicKey];
                 else
                     topicIDSet = new HashSet<int>();
                 m_topicKeyToTopicID[topicKey] = topicIDSet;
-                topicIDSet.Add(topicId);
+                lock (topicIDSet)
+                    topicIDSet.Add(topicId);
 
                 if (isFundamentalField(field))
                 {
@@ -232,20 +233,23 @@ namespace DrataVio
             Object[,] refreshedData = new Object[2, 0];
             try
             {
-                // Count and enumeration can disagree if handleMessage writes meanwhile; writes
-                // made after the snapshot are lost to the Clear below.
-                topicCount = m_topicIDValues.Count;
+                // handleMessage may write meanwhile: a copy is returned, and each entry is
+                // removed only while it still holds the value returned, so later writes stay for
+                // the next call.
+                KeyValuePair<int, String>[] entries = m_topicIDValues.ToArray();
+                topicCount = entries.Length;
                 refreshedData = new object[2, topicCount];
                 int index = 0;
-                foreach (KeyValuePair<int, String> entry in m_topicIDValues)
+                foreach (KeyValuePair<int, String> entry in entries)
                 {
 
                     refreshedData[0, index] = entry.Key;
                     object value = null;
                     try
                     {
-                        // Try to convert value to double value supported in Excel
-                        value = Convert.ToDouble(entry.Value);
+                        // Try to convert value to double value supported in Excel; a missing
+                        // value shows blank, not 0
+                        value = entry.Value == null ? (object)"" : Convert.ToDouble(entry.Value);
 
                     }
                     catch (Exception)
@@ -254,9 +258,8 @@ namespace DrataVio
                         value = entry.Value;
                     }
                     refreshedData[1, index++] = value;
-
+                    ((ICollection<KeyValuePair<int, String>>)m_topicIDValues).Remove(entry);
                 }
-                m_topicIDValues.Clear();
             }
             catch(Exception e)
             {
@@ -280,7 +283,8 @@ namespace DrataVio
                 {    
                     m_topicIDToTopicKey.TryRemove(topicID,out value);
                     HashSet<int> topicIDSet = m_topicKeyToTopicID[topicKey];
-                    topicIDSet.Remove(topicID);
+                    lock (topicIDSet)
+                        topicIDSet.Remove(topicID);
                     // A key is "FIELD@SYMBOL", so the ticker is everything after the first '@'.
                     String ticker = topicKey.Substring(topicKey.IndexOf('@')+1);
                     // A key starts with its field; fundamental topics never entered
@@ -349,6 +353,9 @@ namespace DrataVio
                 snapCallThread.Abort();
             if (fundamentalThread != null)
                 fundamentalThread.Abort();
+            // The message handler and the reconnect monitor end with the server too.
+            isMessageHandlerRunning = false;
+            reconnectRequestThread.Abort();
             syncSnapQueue = null;
             syncFundamentalQueue = null;
             syncDataQueue = null;
@@ -429,7 +436,7 @@ namespace DrataVio
 
         /// <summary>
         /// Revalidates the session, restarts the streamers and queues a snapshot for every counted
-        /// ticker plus every recorded field for each one. The handler threads are started without
+        /// ticker plus every recorded field for each one. The handler threads are started under
         /// the locks that ConnectData takes.
         /// </summary>
         private void reconnect()
@@ -449,17 +456,23 @@ namespace DrataVio
                     }
                 }
             }
-            if (!isSnapRunning)
+            lock (snap_lock)
             {
-                isSnapRunning = true;
-                snapCallThread = new Thread(SnapCallHandler);
-                snapCallThread.Start();
+                if (!isSnapRunning)
+                {
+                    isSnapRunning = true;
+                    snapCallThread = new Thread(SnapCallHandler);
+                    snapCallThread.Start();
+                }
             }
-            if (!isFundamentalRunning)
+            lock (fun_lock)
             {
-                isFundamentalRunning = true;
-                fundamentalThread = new Thread(FundamentalCallHandler);
-                fundamentalThread.Start();
+                if (!isFundamentalRunning)
+                {
+                    isFundamentalRunning = true;
+                    fundamentalThread = new Thread(FundamentalCallHandler);
+                    fundamentalThread.Start();
+                }
             }
         }
         #endregion
@@ -499,7 +512,16 @@ namespace DrataVio
                     if (tickers.Count > 0)
                     {
                         String combinedTickers = string.Join(",", tickers);
-                        executeSnap(combinedTickers);
+                        // A failed answer loses its own batch only; the handler goes on, or
+                        // isSnapRunning would stay true with no handler left.
+                        try
+                        {
+                            executeSnap(combinedTickers);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Log(e.Message + e.StackTrace);
+                        }
                     }
                     // The handler exits only when the queue is empty under the same lock
                     // ConnectData uses, so a ticker is never left without a running handler.
@@ -734,8 +756,16 @@ namespace DrataVio
                     }
                     JavaScriptSerializer jsonParser = new JavaScriptSerializer();
                     String tickerMap = jsonParser.Serialize(tickerFieldMap);
-                    // Called even when the batch is empty, in which case "{}" is sent.
-                    executeFundamental(tickerMap);
+                    // Called even when the batch is empty, in which case "{}" is sent. A failed
+                    // answer loses its own batch only; the handler goes on.
+                    try
+                    {
+                        executeFundamental(tickerMap);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log(e.Message + e.StackTrace);
+                    }
                     lock (fun_lock)
                     {
                         if (syncFundamentalQueue.Count <= 0)
@@ -806,8 +836,8 @@ namespace DrataVio
                 }
                 else
                 {
-                    // The ticker list is appended to the query string unescaped.
-                    urlAPI = urlAPI + "?TICKERS=" + tickers;
+                    // The ticker list is escaped, so a space, '&' or '#' in a ticker stays in it.
+                    urlAPI = urlAPI + "?TICKERS=" + Uri.EscapeDataString(tickers);
                     networkController.executeAPI(urlAPI);
                 }
         }
@@ -854,8 +884,9 @@ namespace DrataVio
                             if (m_topicKeyToTopicID.ContainsKey(topicKey))
                             {
                                 HashSet<int> topicIDSet = m_topicKeyToTopicID[topicKey];
-                                foreach (int myInt in topicIDSet)
-                                    m_topicIDValues[myInt] = value;
+                                lock (topicIDSet)
+                                    foreach (int myInt in topicIDSet)
+                                        m_topicIDValues[myInt] = value;
                                 try
                                 {
                                     m_callback.UpdateNotify();

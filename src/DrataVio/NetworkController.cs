@@ -110,9 +110,7 @@ namespace DrataVio
 			string responsestring = null;
 			bool status = false;
 			int maxRetry = 0;
-			// Most failure paths add 1 in their own branch and then 1 more at the end of the
-			// catch, so one timeout or connect failure usually ends the loop after a single
-			// attempt.
+			// Each failed attempt adds 1, so a timeout or connect failure is tried twice.
 			while(!status && (maxRetry<2))
 			{
 			try
@@ -160,7 +158,6 @@ namespace DrataVio
 				if (e1.Status == WebExceptionStatus.Timeout)
 				{
 					Logger.Log("Execute API "+Constants.API_TIMED_OUT +url);
-					maxRetry ++;
 					netConnected = true;
 				}
 
@@ -184,7 +181,6 @@ namespace DrataVio
 				}
 				else if (e1.Message == Constants.UNABLE_TO_CONNECT_TO_SERVER)
 				{
-					maxRetry ++;
 					Logger.Log(e1.Message);
 					Controller.updateConnectionStatus("FALSE");
 					Thread.Sleep(500);
@@ -192,13 +188,12 @@ namespace DrataVio
 				}
 				else if (e1.Message == Constants.SERVER_RESPONSE_UNAVAILABLE)
 				{
-					maxRetry ++;
 					Logger.Log(e1.Message);	
 					Thread.Sleep(500);
 					netConnected = false;
 				}
-				// The prompt appears only when the counter is exactly 2 at this point; a count
-				// that jumps from 1 to 3 skips it.
+				// The prompt appears after the second failed attempt.
+				maxRetry ++;
 				if (maxRetry == 2)
 				{
 					Logger.Log("Time out for URL " + url);
@@ -213,7 +208,6 @@ namespace DrataVio
 				}
 
 				Logger.Log("web exception in execute API " + e1.StackTrace + "    " + e1.Message + e1.Status);
-				maxRetry ++;
 			}
 			catch (Exception e)
 			{
@@ -283,7 +277,6 @@ namespace DrataVio
 					if (e1.Status == WebExceptionStatus.Timeout)
 					{
 						Logger.Log(Constants.API_TIMED_OUT);
-						maxRetry ++;
 						netConnected = true;
 					}
 
@@ -301,7 +294,6 @@ namespace DrataVio
 					}
 					else if (e1.Message == Constants.UNABLE_TO_CONNECT_TO_SERVER)
 					{
-						maxRetry ++;
 						Logger.Log(e1.Message);
 						Controller.updateConnectionStatus("FALSE");
 						Thread.Sleep(500);
@@ -309,11 +301,11 @@ namespace DrataVio
 					}
 					else if (e1.Message == Constants.SERVER_RESPONSE_UNAVAILABLE)
 					{
-						maxRetry ++;
 						Logger.Log(e1.Message);
 						Thread.Sleep(500);
 						netConnected = false;
 					}
+					maxRetry ++;
 					if (maxRetry == 2)
 					{
 						Logger.Log("Time out for URL " + url);
@@ -328,7 +320,6 @@ namespace DrataVio
 						}
 					}
 					Logger.Log("web exception in execute API with body " + e1.StackTrace + "    " + e1.Message + e1.Status);
-					maxRetry ++;
 				}
 				catch (Exception e)
 				{

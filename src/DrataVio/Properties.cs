@@ -105,9 +105,8 @@ namespace DrataVio
 						(value.StartsWith("'") && value.EndsWith("'")))
 					{
 						// One pair of matching surrounding quotes is removed; a lone quote
-						// character is long enough to match both tests and ends up as an empty
-						// string.
-						value = value.Substring(1, value.Length - 2);
+						// character matches both tests and ends up as an empty string.
+						value = value.Substring(1, Math.Max(0, value.Length - 2));
 					}
 
 					try

@@ -81,6 +81,9 @@ namespace DrataVio
 
 		private void connect()
 		{
+			// A failed connection starts again here, not in a new call, so a long outage does not
+			// deepen the stack.
+			retry:
 			try
 			{
 				Logger.Log("Connecting streamer " + streamerType);
@@ -155,9 +158,8 @@ namespace DrataVio
 							streamerURL = null;
 							streamerId = null;
 
-							// Retries recursively every 5 seconds while logged in, so a long
-							// outage keeps deepening the call stack.
-							connect();//connect again
+							// Retries every 5 seconds while logged in.
+							goto retry;//connect again
 						}
 
 					}
@@ -335,11 +337,13 @@ namespace DrataVio
 				streamerURL = null;
 				streamerId = null;
 				// The check skips reconnecting when disconnect() aborted the thread; it relies on
-				// the framework's English message text.
+				// the framework's English message text. Otherwise a new reader thread connects
+				// again and goes on reading.
 				if(!exp.Message.Equals("Thread was being aborted."))
 				{
 					Logger.Log("RTDStreamer.cs readStreamerMEssage  caught in exception  "+exp.Message+"  stack trace: "+exp.StackTrace);
-					connect();					
+					messageReader = new Thread(new ThreadStart(readStreamerMessage));
+					messageReader.Start();
 				}
 
 			}

@@ -103,7 +103,7 @@ namespace DrataVio
                 if (validateAPI != null)
                 {
                     // Any value other than exactly "FALSE" sends RTD_LOGIN=TRUE.
-                    if (login.Equals("FALSE"))
+                    if (login != null && login.Equals("FALSE"))
                     {
                         // A "?" is appended, so the configured URL must not already carry a query
                         // string.
@@ -163,9 +163,10 @@ namespace DrataVio
                             String is_updated = prop.get(Constants.RTD_BUILD_UPDATE_KEY);
                             String rtdLink = prop.get(Constants.RTD_LINK_KEY);
                             Logger.Log("is_updated : " + is_updated + "   rtdLink : " + rtdLink);
-                            // Only lowercase "true" shows the notice. ShowDialog blocks, so the
-                            // status becomes TRUE only after the user closes it.
-                            if (is_updated.Equals("true"))
+                            // Only lowercase "true" shows the notice, and a missing flag none.
+                            // ShowDialog blocks, so the status becomes TRUE only after the user
+                            // closes it.
+                            if (is_updated != null && is_updated.Equals("true"))
                             {
                                 Constants.RTD_LINK = rtdLink;
                                 UpdateAvailableForm notify = new UpdateAvailableForm();

@@ -62,9 +62,49 @@ namespace DrataVio.Tests
         }
 
         [Fact]
+        public void A03b_SnapshotThatFailsLeavesLaterSnapshotsWorking()
+        {
+            Properties answer = RtdFixture.SignInAnswer();
+            string snap = answer.get("snapDataURL"), url;
+            int hits = 0;
+            // The answer lacks the update flag.
+            using (RtdFixture.Serve(context => { Interlocked.Increment(ref hits); return "{\"status\":\"OK\",\"data\":[]}"; }, out url))
+            {
+                answer.set("snapDataURL", url);
+                Topic("AAPL", "BID");
+                Wait.Until(() => hits == 1, "the snapshot request");
+                answer.set("snapDataURL", snap);
+                rtd.Sheet.WaitFor(Topic("AAPL", "BID"), 229.45);
+            }
+        }
+
+        [Fact]
         public void A04_FundamentalFieldIsFetched()
         {
             rtd.Sheet.WaitFor(Topic("IBM", "F.PE"), 21.4);
+        }
+
+        [Fact]
+        public void A04b_FundamentalAnswerThatFailsLeavesLaterOnesWorkingAndANullBlank()
+        {
+            Properties answer = RtdFixture.SignInAnswer();
+            string fundamental = answer.get("fundamentalDataURL"), url;
+            int hits = 0;
+            using (RtdFixture.Serve(context => Interlocked.Increment(ref hits) == 1 ? "{\"data\":{}}"
+                : "{\"is_updated\":\"false\",\"data\":{\"AAPL\":{\"F.DIV\":null}}}", out url))
+            {
+                answer.set("fundamentalDataURL", url);
+                try
+                {
+                    Topic("AAPL", "F.PE");
+                    Wait.Until(() => hits == 1, "the fundamental request");
+                    rtd.Sheet.WaitFor(Topic("AAPL", "F.DIV"), "");
+                }
+                finally
+                {
+                    answer.set("fundamentalDataURL", fundamental);
+                }
+            }
         }
 
         [Fact]
@@ -92,6 +132,17 @@ namespace DrataVio.Tests
             Wait.Until(() => rtd.Requests().Skip(before).Count(r => r.StartsWith("/resubscribe")) >= 5, "the streams to reconnect");
             rtd.Post("/quote?T=IBM&L=112.5");
             rtd.Sheet.WaitFor(rtd.Topics["LAST@IBM"], 112.5);
+
+            // A stream the decoder rejects ("???" is code 0x3f3) is replaced by the server's own, which is read on.
+            string url;
+            Queue queue = Queue.Synchronized(new Queue());
+            RtdStreamer streamer = new RtdStreamer(queue);
+            using (RtdFixture.Serve(context => "???", out url))
+            {
+                streamer.init(url, "EQUITY", "rejected");
+                Wait.Until(() => queue.ToArray().Cast<string[]>().Any(m => m[0] == "LTT@.TIME"), "the time ticker from the new stream");
+            }
+            streamer.disconnect();
         }
 
         [Fact]
@@ -275,25 +326,15 @@ namespace DrataVio.Tests
         [Fact]
         public void A16_ExecuteApiStopsOn401AndTriesTwiceWhenUnreachable()
         {
-            int port = RtdFixture.FreePort(), hits = 0;
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://localhost:" + port + "/");
-            listener.Start();
-            new Thread(() =>
+            int hits = 0;
+            string url;
+            HttpListener listener = RtdFixture.Serve(context =>
             {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        HttpListenerContext context = listener.GetContext();
-                        Interlocked.Increment(ref hits);
-                        context.Response.StatusCode = context.Request.Url.AbsolutePath == "/ok" ? 200 : 401;
-                        context.Response.Close();
-                    }
-                    catch (Exception) { }
-                }
-            }) { IsBackground = true }.Start();
-            string denied = "http://localhost:" + port + "/denied";
+                Interlocked.Increment(ref hits);
+                context.Response.StatusCode = context.Request.Url.AbsolutePath == "/ok" ? 200 : 401;
+                return "";
+            }, out url);
+            string denied = url + "denied";
             NetworkController network = new NetworkController();
             using (Dialogs dialogs = new Dialogs())
             {
@@ -301,19 +342,23 @@ namespace DrataVio.Tests
                 Assert.Equal(1, hits);
                 dialogs.WaitFor("Session Expired. Please re-login." + denied);
                 Assert.Null(network.executeAPI(denied));
-                Assert.Equal("", network.executeAPI("http://localhost:" + port + "/ok"));
+                Assert.Equal("", network.executeAPI(url + "ok"));
                 Assert.Null(network.executeAPI(denied));
                 Wait.Until(() => dialogs.Seen.Count == 2, "the second session-expired message");
                 Thread.Sleep(300);
                 Assert.Equal(2, dialogs.Seen.Count);
 
+                // The second failed try asks to log in again, with a body or without.
                 string log = Path.Combine(rtd.DeploymentDir, "RTDLogFile.txt");
                 Func<int> attempts = () => File.ReadAllText(log).Split('\n').Count(l => l.Contains("web exception in execute API "));
                 int before = attempts();
                 Assert.Null(network.executeAPI("http://localhost:" + RtdFixture.FreePort() + "/"));
                 Assert.Equal(before + 2, attempts());
-                Thread.Sleep(300);
-                Assert.Equal(2, dialogs.Seen.Count);
+                dialogs.WaitFor("Unable to connect. Please relogin.");
+                Assert.Equal("", network.executeAPI(url + "ok"));
+                Assert.Null(network.executeAPIWithBody("http://localhost:" + RtdFixture.FreePort() + "/", "{}"));
+                Assert.Equal(before + 4, attempts());
+                Wait.Until(() => dialogs.Seen.Count(d => d.Contains("Unable to connect. Please relogin.")) == 2, "the second unable-to-connect message");
             }
             listener.Close();
         }
@@ -341,7 +386,18 @@ namespace DrataVio.Tests
                 UserConfigurationBean.getInstance().handleUserSessionValidation();
                 dialogs.WaitFor("Server Issue: No Validate API response");
             }
+            // A sign-in answer without the update flag still signs in.
+            int status = rtd.Topics["STATUS@CONNECT_STATUS"];
+            string url;
+            using (RtdFixture.Serve(context => "{\"status\":\"1\"}", out url))
+            {
+                rtd.SetConf("validateAPI", url + "validate");
+                rtd.Sheet.Cells[status] = null;
+                UserConfigurationBean.getInstance().handleUserSessionValidation();
+                rtd.Sheet.WaitFor(status, "TRUE");
+            }
             rtd.SetConf("validateAPI", validateAPI);
+            UserConfigurationBean.getInstance().handleUserSessionValidation();
         }
 
         [Fact]
@@ -349,6 +405,8 @@ namespace DrataVio.Tests
         {
             rtd.Controller.ServerTerminate();
             Assert.True(rtd.Sheet.Disconnected);
+            foreach (string thread in new[] { "messageHandler", "reconnectRequestThread" })
+                Assert.True(((Thread)typeof(Controller).GetField(thread, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rtd.Controller)).Join(5000), thread + " ends");
             Wait.Until(() => rtd.Requests().Contains("/unsubscribe?TICKERS=ALL_TICKERS"), "the unsubscribe of all tickers");
         }
     }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ExcelDna.Integration.Rtd;
@@ -87,6 +88,38 @@ namespace DrataVio.Tests
                 int signIn = requests.FindLastIndex(r => r.StartsWith("/validate?STREAMERTYPE=ALL"));
                 return requests.Skip(signIn).Count(r => r.StartsWith("/resubscribe")) >= 5;
             }, "five streams to connect");
+        }
+
+        /// <summary>The settings the last sign-in answered with, where the add-in finds its URLs.</summary>
+        public static Properties SignInAnswer()
+        {
+            return (Properties)typeof(UserConfigurationBean).GetField("prop", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(UserConfigurationBean.getInstance());
+        }
+
+        /// <summary>A server of a test's own on a free port: answer sets each response's status and gives its body.</summary>
+        public static HttpListener Serve(Func<HttpListenerContext, string> answer, out string url)
+        {
+            url = "http://localhost:" + FreePort() + "/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        byte[] body = Encoding.ASCII.GetBytes(answer(context));
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
         }
 
         public static int FreePort()

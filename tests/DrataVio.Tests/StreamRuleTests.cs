@@ -41,6 +41,7 @@ namespace DrataVio.Tests
             Assert.Equal("abababa", ReadAll(lzw));
             Assert.Equal(-1, lzw.read());
             Assert.Equal(-1, lzw.read(new byte[8]));
+            Assert.Equal(-1, Packed().read());
         }
 
         [Fact]

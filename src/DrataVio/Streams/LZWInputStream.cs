@@ -104,7 +104,7 @@ namespace DrataVio.Streams
 
         /// <summary>
         /// Decodes until at least i bytes are buffered or input ends. The first code must be a
-        /// literal.
+        /// literal; empty input gives no bytes.
         /// </summary>
         private void decompress(int i)
         {
@@ -114,7 +114,8 @@ namespace DrataVio.Streams
                 if (pcode >= 256)
                     throw new System.IO.InvalidDataException("Invalid LZW code: " + pcode);
                 s[0] = pcode;
-                outbuf.write(s[0]);
+                if (pcode >= 0)
+                    outbuf.write(s[0]);
                 size = 0;
                 start = false;
             }

@@ -52,8 +52,6 @@ public static class Program
         }
 
         RtdHost.Shutdown();
-        // The RTD server's threads never end by themselves.
-        Environment.Exit(0);
     }
 
     /// <summary>

@@ -104,13 +104,17 @@ namespace DrataVio.Tests
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
+            // Mono leaves IsListening true after Close, so the thread ends when GetContext fails;
+            // looping on that failure would throw without pause.
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (true)
                 {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (Exception) { return; }
                     try
                     {
-                        HttpListenerContext context = listener.GetContext();
                         byte[] body = Encoding.ASCII.GetBytes(answer(context));
                         context.Response.ContentLength64 = body.Length;
                         context.Response.OutputStream.Write(body, 0, body.Length);

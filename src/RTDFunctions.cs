@@ -64,7 +64,7 @@ public static class RtdFunctions
     {
         string proxyVal = RTDProperties.getInstance().get(Constants.PROXY_PASSWORD_KEY);
         if ((!string.IsNullOrEmpty(proxyVal)))
-            return Controller.base64Decode2(Convert.ToString(proxyVal));
+            return Controller.base64Decode(Convert.ToString(proxyVal));
         else
             return "";
     }
@@ -81,7 +81,7 @@ public static class RtdFunctions
     {
         string proxyVal = RTDProperties.getInstance().get(Constants.PASSWORD_KEY);
         if ((!string.IsNullOrEmpty(proxyVal)))
-            return Controller.base64Decode2(Convert.ToString(proxyVal));
+            return Controller.base64Decode(Convert.ToString(proxyVal));
         else return "";
     }
 

@@ -396,7 +396,7 @@ namespace DrataVio
         /// Decodes Base64 to UTF-8 text; null input gives null, and malformed Base64 throws
         /// FormatException.
         /// </summary>
-        public static string base64Decode2(String sData)
+        public static string base64Decode(String sData)
         {
             if (sData == null)
                 return null;

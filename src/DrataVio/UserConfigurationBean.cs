@@ -45,7 +45,7 @@ namespace DrataVio
         /// Null gives null; input that is not valid Base64 throws FormatException. The bytes are
         /// read as UTF-8, e.g. "aGk=" gives "hi".
         /// </summary>
-        public String base64Decode2(String sData)
+        public String base64Decode(String sData)
         {
             if (sData == null)
                 return null;
@@ -82,7 +82,7 @@ namespace DrataVio
                 {
                     Constants.isProxyLoginEnabled = true;
                     Constants.PROXY_USERNAME = RTDProperties.getInstance().get(Constants.PROXY_USERNAME_KEY);
-                    Constants.PROXY_PASSWORD = base64Decode2(RTDProperties.getInstance().get(Constants.PROXY_PASSWORD_KEY));
+                    Constants.PROXY_PASSWORD = base64Decode(RTDProperties.getInstance().get(Constants.PROXY_PASSWORD_KEY));
                 }
 
                 string login = RTDProperties.getInstance().get(Constants.LOGIN_ENABLED_KEY);
@@ -132,7 +132,7 @@ namespace DrataVio
                     // Passwords are kept Base64-encoded in the properties and decoded just before
                     // sending.
                     String result = nwcontroller.executeValidateAPI(validateAPI, RTDProperties.getInstance().get(Constants.USERNAME_KEY)
-                        , base64Decode2(RTDProperties.getInstance().get(Constants.PASSWORD_KEY)));
+                        , base64Decode(RTDProperties.getInstance().get(Constants.PASSWORD_KEY)));
                     Logger.Log("response is" + result);
 
                     // On a null response isLogin keeps its previous value and the status stays

@@ -12,12 +12,10 @@ namespace DrataVio.Streams
         public int prefix;
         public int suffix;
 
-        public Element(int i, int j)
+        public Element(int prefix, int suffix)
         {
-            prefix = 0;
-            suffix = 0;
-            prefix = i;
-            suffix = j;
+            this.prefix = prefix;
+            this.suffix = suffix;
         }
     }
     /// <summary>
@@ -27,52 +25,48 @@ namespace DrataVio.Streams
     public class LZWInputStream
     {
         private int codeUsed;
-        private int[] s;
+        private int[] stack;
         private int size;
-        private Element[] h;
+        private Element[] table;
         private int leftOver;
         private bool bitsLeftOver;
-        private int pcode;
+        private int previousCode;
         private bool start;
         private bool end;
         private PipedOutputStream outbuf;
         private PipedInputStream inbuf;
         private bool _analyze;
         System.IO.Stream inputStream = null;
-        public LZWInputStream(System.IO.Stream inputstream, bool flag)
+        public LZWInputStream(System.IO.Stream inputstream, bool analyze)
         {
-            inputStream = null;
             codeUsed = 256;
-            pcode = -1;
+            previousCode = -1;
             start = true;
             end = false;
-            outbuf = null;
-            inbuf = null;
-            _analyze = false;
             inputStream = inputstream;
             inbuf = new PipedInputStream();
             outbuf = new PipedOutputStream(inbuf);
-            s = new int[4096];
-            h = new Element[4096];
-            _analyze = flag;
+            stack = new int[4096];
+            table = new Element[4096];
+            _analyze = analyze;
         }
 
         /// <summary>
         /// Walks the prefix chain collecting suffixes in reverse, then writes them forward. E.g.
-        /// 257=(256,'c') and 256=('a','b') give s = c,b,a and write "abc". Afterwards s[size] holds
-        /// the string's first byte.
+        /// 257=(256,'c') and 256=('a','b') give stack = c,b,a and write "abc". Afterwards
+        /// stack[size] holds the string's first byte.
         /// </summary>
-        private void output(int i)
+        private void output(int code)
         {
             size = -1;
-            while (i >= 256)
+            while (code >= 256)
             {
-                s[++size] = h[i].suffix;
-                i = h[i].prefix;
+                stack[++size] = table[code].suffix;
+                code = table[code].prefix;
             }
-            s[++size] = i;
+            stack[++size] = code;
             for (int j = size; j >= 0; j--)
-                outbuf.write(s[j]);
+                outbuf.write(stack[j]);
         }
 
         /// <summary>
@@ -81,72 +75,72 @@ namespace DrataVio.Streams
         /// </summary>
         private int getCode()
         {
-            int i = inputStream.ReadByte();
-            if (i == -1)
+            int first = inputStream.ReadByte();
+            if (first == -1)
             {
                 end = true;
                 return -1;
             }
-            int j = 0;
+            int code = 0;
             if (bitsLeftOver)
             {
-                j = (leftOver << 8) + i;
+                code = (leftOver << 8) + first;
             }
             else
             {
-                int k = inputStream.ReadByte();
-                j = (i << 4) + (k >> 4);
-                leftOver = k & 0xf;
+                int second = inputStream.ReadByte();
+                code = (first << 4) + (second >> 4);
+                leftOver = second & 0xf;
             }
             bitsLeftOver = !bitsLeftOver;
-            return j;
+            return code;
         }
 
         /// <summary>
-        /// Decodes until at least i bytes are buffered or input ends. The first code must be a
+        /// Decodes until at least wanted bytes are buffered or input ends. The first code must be a
         /// literal; empty input gives no bytes.
         /// </summary>
-        private void decompress(int i)
+        private void decompress(int wanted)
         {
             if (start)
             {
-                pcode = getCode();
-                if (pcode >= 256)
-                    throw new System.IO.InvalidDataException("Invalid LZW code: " + pcode);
-                s[0] = pcode;
-                if (pcode >= 0)
-                    outbuf.write(s[0]);
+                previousCode = getCode();
+                if (previousCode >= 256)
+                    throw new System.IO.InvalidDataException("Invalid LZW code: " + previousCode);
+                stack[0] = previousCode;
+                if (previousCode >= 0)
+                    outbuf.write(stack[0]);
                 size = 0;
                 start = false;
             }
-            if (pcode >= 0)
+            if (previousCode >= 0)
             {
-                // s[size] still holds the first byte of the last string written, which a code for
+                // stack[size] still holds the first byte of the last string written, which a code for
                 // the entry being made needs, also when it is the first code of a later call.
                 bool flag;
                 do
                 {
-                    int j = getCode();
-                    if (j < 0)
+                    int code = getCode();
+                    if (code < 0)
                         break;
-                    if (j < codeUsed)
+                    if (code < codeUsed)
                     {
-                        output(j);
+                        output(code);
                         if (codeUsed < 4096)
-                            h[codeUsed++] = new Element(pcode, s[size]);
+                            table[codeUsed++] = new Element(previousCode, stack[size]);
                     }
                     else
                     {
                         // A code not yet in the table is valid only as the next free one; its
                         // first byte equals the previous string's first byte.
-                        if (j != codeUsed || codeUsed >= 4096)
-                            throw new System.IO.InvalidDataException("Invalid LZW code: " + j);
-                        h[codeUsed++] = new Element(pcode, s[size]);
-                        output(j);
+                        if (code != codeUsed || codeUsed >= 4096)
+                            throw new System.IO.InvalidDataException("Invalid LZW code: " + code);
+                        table[codeUsed++] = new Element(previousCode, stack[size]);
+                        output(code);
                     }
-                    pcode = j;
+                    previousCode = code;
                     // Stops once enough output is buffered or the input is exhausted.
-                    flag = inbuf.available() < i && !end;
+                    flag = inbuf.available() < wanted && !end;
                 } while (flag);
             }
         }
@@ -175,41 +169,39 @@ namespace DrataVio.Streams
             return inbuf.read();
         }
 
-        private int readEnd(byte[] abyte0, int i, int j)
+        private int readEnd(byte[] buffer, int offset, int length)
         {
             if (inbuf.available() > 0)
-                return inbuf.read(abyte0, i, j);
+                return inbuf.read(buffer, offset, length);
             else
                 return -1;
         }
 
-        public int read(byte[] abyte0, int i, int j)
+        public int read(byte[] buffer, int offset, int length)
         {
-            int k = 0;
             if (end)
-                return readEnd(abyte0, i, j);
+                return readEnd(buffer, offset, length);
             if (!end && inbuf.available() > 0)
             {
-                return inbuf.read(abyte0, i, j);
+                return inbuf.read(buffer, offset, length);
             }
             else
             {
-                // Each refill decodes at least 128 bytes (or j if smaller); the call may return
-                // fewer than j bytes.
-                k = j >= 128 ? 128 : j;
-                decompress(k);
+                // Each refill decodes at least 128 bytes (or length if smaller); the call may
+                // return fewer than length bytes.
+                decompress(length >= 128 ? 128 : length);
                 if (end || inbuf.available() < 1)
                     if (end)
-                        return readEnd(abyte0, i, j);
+                        return readEnd(buffer, offset, length);
                     else
                         return -1;
-                return inbuf.read(abyte0, i, j);
+                return inbuf.read(buffer, offset, length);
             }
         }
 
-        public int read(byte[] abyte0)
+        public int read(byte[] buffer)
         {
-            return read(abyte0, 0, abyte0.Length);
+            return read(buffer, 0, buffer.Length);
         }
 
         /// <summary>

@@ -423,8 +423,7 @@ namespace DrataVio
                 return null;
             try
             {
-                byte[] encData_byte = new byte[data.Length];
-                encData_byte = System.Text.Encoding.UTF8.GetBytes(data);
+                byte[] encData_byte = System.Text.Encoding.UTF8.GetBytes(data);
                 string encodedData = Convert.ToBase64String(encData_byte);
                 return encodedData;
             }
@@ -548,13 +547,13 @@ namespace DrataVio
             String urlAPI = UserConfigurationBean.getInstance().getValue(Constants.SNAP_URL_KEY);
             if (urlAPI != null)
             {
-                String responseTN = networkController.executeAPIWithBody(urlAPI, tickers);
-                if (responseTN != null)
+                String response = networkController.executeAPIWithBody(urlAPI, tickers);
+                if (response != null)
                 {
                    
                     updateConnectionStatus("TRUE");
                     JavaScriptSerializer jsonParser = new JavaScriptSerializer();
-                    Dictionary<String, Object> jsonData = jsonParser.Deserialize<Dictionary<String, Object>>(responseTN);
+                    Dictionary<String, Object> jsonData = jsonParser.Deserialize<Dictionary<String, Object>>(response);
                     String status = (String)jsonData["status"];
                     Logger.Log("Staus is "+status);
                     if (!status.Equals("OK"))
@@ -586,17 +585,16 @@ namespace DrataVio
                         String ticker = (String)eachData["TICKER"];
                         String updatedTicker = (String)eachData["UPDATED_TICKER"];
                         List<String> mappedTicker = new List<String>();
-                        string t1 = (String)eachData["MAPPED_TICKER"];
-                        mappedTicker.Add(t1);
+                        mappedTicker.Add((String)eachData["MAPPED_TICKER"]);
                         originalToMappedTickerMap[ticker] = mappedTicker;
                         foreach (String mTicker in mappedTicker)
                         {
-                            HashSet<String> temp = null;
-                            if (!m_MappedToUpdatedTicker.TryGetValue(mTicker, out temp))
-                                temp = new HashSet<String>();
-                            temp.Add(updatedTicker);
-                            temp.Add(ticker);
-                            m_MappedToUpdatedTicker[mTicker] = temp;
+                            HashSet<String> originalTickers = null;
+                            if (!m_MappedToUpdatedTicker.TryGetValue(mTicker, out originalTickers))
+                                originalTickers = new HashSet<String>();
+                            originalTickers.Add(updatedTicker);
+                            originalTickers.Add(ticker);
+                            m_MappedToUpdatedTicker[mTicker] = originalTickers;
                         }
 
                         String[] param = new String[2];
@@ -785,11 +783,11 @@ namespace DrataVio
                 String urlAPI = UserConfigurationBean.getInstance().getValue(Constants.FUNDAMENTAL_URL_KEY);
                 if (urlAPI != null && urlAPI != String.Empty)
                 {
-                    String responseTN = networkController.executeAPIWithBody(urlAPI, tickerMap);
-                    if (responseTN != null && responseTN != String.Empty)
+                    String response = networkController.executeAPIWithBody(urlAPI, tickerMap);
+                    if (response != null && response != String.Empty)
                     {
                         JavaScriptSerializer jsonParser = new JavaScriptSerializer();
-                        Dictionary<String, Object> jsonData = jsonParser.Deserialize<Dictionary<String, Object>>(responseTN);
+                        Dictionary<String, Object> jsonData = jsonParser.Deserialize<Dictionary<String, Object>>(response);
                         String is_updated = (String)jsonData[Constants.RTD_BUILD_UPDATE_KEY];
                         Logger.Log("is_updated in fundamental : " + is_updated);
                         if (is_updated.Equals("true"))
@@ -885,8 +883,8 @@ namespace DrataVio
                             {
                                 HashSet<int> topicIDSet = m_topicKeyToTopicID[topicKey];
                                 lock (topicIDSet)
-                                    foreach (int myInt in topicIDSet)
-                                        m_topicIDValues[myInt] = value;
+                                    foreach (int topicID in topicIDSet)
+                                        m_topicIDValues[topicID] = value;
                                 try
                                 {
                                     m_callback.UpdateNotify();

@@ -36,7 +36,7 @@ namespace DrataVio
 		
 		private bool doRun = false;
 		private BufferedStream bufferedStream = null; 
-		private LZWInputStream bis = null;
+		private LZWInputStream lzwStream = null;
 
 		string[] streamerDelimiter = { Constants.TUPLE_SEP };
 		string[] pattern = {Constants.TERMINATOR};
@@ -131,7 +131,7 @@ namespace DrataVio
 
 							//because data stream is compressed using LZW
 
-							bis = new LZWInputStream(bufferedStream, false);
+							lzwStream = new LZWInputStream(bufferedStream, false);
 
 							doRun = true;
 
@@ -177,7 +177,7 @@ namespace DrataVio
 			catch (WebException webex)
 			{
 
-				if (webex.Message == "Unable to connect to the remote server")
+				if (webex.Message == Constants.UNABLE_TO_CONNECT_TO_SERVER)
 				{
 					Logger.Log("RTDSTreamer.cs (unable to connect to net) " + streamerId + "  " + streamerURL + "  " + webex.Message);
 					Controller.updateConnectionStatus("FALSE");
@@ -264,7 +264,7 @@ namespace DrataVio
 			//  63 - '?'
 			try
 			{
-			if (bis == null)
+			if (lzwStream == null)
 			{
 
 				connect();
@@ -283,7 +283,7 @@ namespace DrataVio
 				{
 					// A return of -1 marks end of stream and triggers a reconnect; the loop below
 					// does not run for -1.
-					bytesread = bis.read(buffer);
+					bytesread = lzwStream.read(buffer);
 
 					if (bytesread == -1)
 					{
@@ -357,7 +357,7 @@ namespace DrataVio
 			try
 			{
 				string tickerVal = string.Empty;
-				HashSet<string> uniqueFieldID = null;
+				HashSet<string> updatedTickers = null;
 
 				string[] splittedMessage = message.Split(streamerDelimiter, StringSplitOptions.RemoveEmptyEntries);
 				
@@ -410,22 +410,22 @@ namespace DrataVio
 					{
 						tickerVal = fieldValue;
 						//check wether this ticker is present in tickers map for updated tickers in Controller.m_MappedToUpdatedTicker
-						Controller.m_MappedToUpdatedTicker.TryGetValue(tickerVal, out uniqueFieldID);
+						Controller.m_MappedToUpdatedTicker.TryGetValue(tickerVal, out updatedTickers);
 					}
 					else
 					{
 						if (tickerVal.Length == 0)
 							continue;
-						if (uniqueFieldID != null)
+						if (updatedTickers != null)
 						{
-							IEnumerator enumerator = uniqueFieldID.GetEnumerator();
+							IEnumerator enumerator = updatedTickers.GetEnumerator();
 							while (enumerator.MoveNext())
 							{
 								string[] splitted = new string[2];
 							
 								//ticker__field__col there can be multiple
 								//requests working on a same ticker they may want different fields - 
-								//hence updated uniquefieldid for that ticker
+								//hence one message for each ticker mapped to it
 								splitted[0] = fieldName + "@" + enumerator.Current.ToString();
   						
 								splitted[1] = fieldValue;
@@ -530,7 +530,7 @@ namespace DrataVio
 			messageReader.Abort();
 			doRun = false;
 			isRunning = false;
-			bis = null;
+			lzwStream = null;
 
 		}
 		public long LastUpdateTime

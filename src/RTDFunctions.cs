@@ -25,8 +25,7 @@ public static class RtdFunctions
 
     public static string GetRTDVersion()
     {
-        string val = Constants.VERSION_ID;
-        return val;
+        return Constants.VERSION_ID;
     }
 
     public static void SetThrottleValue(Int32 value)
@@ -38,7 +37,7 @@ public static class RtdFunctions
     {
         string proxyVal = RTDProperties.getInstance().get(Constants.PROXY_IP_KEY);
         if ((!string.IsNullOrEmpty(proxyVal)))
-            return Convert.ToString(proxyVal);
+            return proxyVal;
         else return "";
     }
 
@@ -46,7 +45,7 @@ public static class RtdFunctions
     {
         string proxyVal = RTDProperties.getInstance().get(Constants.PROXY_PORT_KEY);
         if ((!string.IsNullOrEmpty(proxyVal)))
-            return Convert.ToString(proxyVal);
+            return proxyVal;
         else
             return "";
     }
@@ -55,7 +54,7 @@ public static class RtdFunctions
     {
         string proxyVal = RTDProperties.getInstance().get(Constants.PROXY_USERNAME_KEY);
         if ((!string.IsNullOrEmpty(proxyVal)))
-            return Convert.ToString(proxyVal);
+            return proxyVal;
         else
             return "";
     }
@@ -64,24 +63,24 @@ public static class RtdFunctions
     {
         string proxyVal = RTDProperties.getInstance().get(Constants.PROXY_PASSWORD_KEY);
         if ((!string.IsNullOrEmpty(proxyVal)))
-            return Controller.base64Decode(Convert.ToString(proxyVal));
+            return Controller.base64Decode(proxyVal);
         else
             return "";
     }
 
     public static string GetUserName()
     {
-        string proxyVal = RTDProperties.getInstance().get(Constants.USERNAME_KEY);
-        if ((!string.IsNullOrEmpty(proxyVal)))
-            return Convert.ToString(proxyVal);
+        string userName = RTDProperties.getInstance().get(Constants.USERNAME_KEY);
+        if ((!string.IsNullOrEmpty(userName)))
+            return userName;
         else return "";
     }
 
     public static string GetPassword()
     {
-        string proxyVal = RTDProperties.getInstance().get(Constants.PASSWORD_KEY);
-        if ((!string.IsNullOrEmpty(proxyVal)))
-            return Controller.base64Decode(Convert.ToString(proxyVal));
+        string password = RTDProperties.getInstance().get(Constants.PASSWORD_KEY);
+        if ((!string.IsNullOrEmpty(password)))
+            return Controller.base64Decode(password);
         else return "";
     }
 
@@ -89,7 +88,7 @@ public static class RtdFunctions
     {
         string proxyEnabledVal = RTDProperties.getInstance().get(Constants.PROXY_ENABLED_KEY);
         if ((!string.IsNullOrEmpty(proxyEnabledVal)))
-            return Convert.ToString(proxyEnabledVal);
+            return proxyEnabledVal;
         else
             return "False";
     }
@@ -98,7 +97,7 @@ public static class RtdFunctions
     {
         string loginEnabledVal = RTDProperties.getInstance().get(Constants.LOGIN_ENABLED_KEY);
         if ((!string.IsNullOrEmpty(loginEnabledVal)))
-            return Convert.ToString(loginEnabledVal);
+            return loginEnabledVal;
         else
             return "False";
     }
@@ -107,7 +106,7 @@ public static class RtdFunctions
     {
         string proxyLoginEnabledVal = RTDProperties.getInstance().get(Constants.PROXY_LOGIN_ENABLED_KEY);
         if ((!string.IsNullOrEmpty(proxyLoginEnabledVal)))
-            return Convert.ToString(proxyLoginEnabledVal);
+            return proxyLoginEnabledVal;
         else
             return "False";
     }

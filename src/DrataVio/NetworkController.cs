@@ -56,15 +56,15 @@ namespace DrataVio
 						// requests and written to the settings file.
 						if (coll[i].Name.Equals("JSESSIONID"))
 						{
-							Cookie cookie1 = coll[i];
+							Cookie cookie = coll[i];
 							string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Sun\Java\Deployment\peltavel.xml";
 							Properties prop = new Properties(path);
-							if(cookie1.Value != null)
+							if(cookie.Value != null)
 							{
-								Constants.SESSION_ID = cookie1.Value;
+								Constants.SESSION_ID = cookie.Value;
 								Logger.Log("Session ID is Set in Peltavel.xml");
 								Logger.Log("response cookies value  is received");
-								prop.set("SESSION_ID", cookie1.Value);
+								prop.set("SESSION_ID", cookie.Value);
 								prop.Save();
 							}
 							else

@@ -75,10 +75,10 @@ namespace DrataVio
                 // in the catch below.
                 Constants.TIMEOUT = Convert.ToInt32(RTDProperties.getInstance().get(Constants.TIMEOUT_KEY));
 
-                string islogin = RTDProperties.getInstance().get(Constants.PROXY_LOGIN_ENABLED_KEY);
+                string isproxylogin = RTDProperties.getInstance().get(Constants.PROXY_LOGIN_ENABLED_KEY);
                 // Only the exact, case-sensitive "TRUE" enables proxy login. The flag is only ever
                 // set here, never cleared.
-                if (islogin != null && islogin.Equals("TRUE"))
+                if (isproxylogin != null && isproxylogin.Equals("TRUE"))
                 {
                     Constants.isProxyLoginEnabled = true;
                     Constants.PROXY_USERNAME = RTDProperties.getInstance().get(Constants.PROXY_USERNAME_KEY);
@@ -90,13 +90,13 @@ namespace DrataVio
 
                 String peltavel_xml = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
                     + "\\Sun\\Java\\Deployment\\peltavel.xml";
-                Properties nglprop = new Properties(peltavel_xml);
+                Properties peltavelProp = new Properties(peltavel_xml);
 
                 // SESSION_ID is only overwritten when the file holds one, so an earlier value
                 // survives a missing key.
-                if (nglprop.get("SESSION_ID") != null)
+                if (peltavelProp.get("SESSION_ID") != null)
                 {
-                    Constants.SESSION_ID = nglprop.get("SESSION_ID");
+                    Constants.SESSION_ID = peltavelProp.get("SESSION_ID");
                 }
 
                 string validateAPI = RTDProperties.getInstance().get("validateAPI");

@@ -297,10 +297,10 @@ namespace DrataVio
 						// TERMINATOR.
 						if (buffer[i] == 63)
 						{
-							byte[] ctrlString = messageAccumulator.ToArray();
-							if (ctrlString.Length != 0)
+							byte[] frame = messageAccumulator.ToArray();
+							if (frame.Length != 0)
 							{
-								string message = Encoding.ASCII.GetString(ctrlString, 0, ctrlString.Length);
+								string message = Encoding.ASCII.GetString(frame, 0, frame.Length);
 
 								string[] splittedStreamMsg = message.Split(pattern, StringSplitOptions.RemoveEmptyEntries);
 								for (int len = 0; len < splittedStreamMsg.Length; len++)

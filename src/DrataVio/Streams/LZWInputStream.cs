@@ -115,8 +115,8 @@ namespace DrataVio.Streams
             }
             if (previousCode >= 0)
             {
-                // stack[size] still holds the first byte of the last string written, which a code for
-                // the entry being made needs, also when it is the first code of a later call.
+                // stack[size] still holds the first byte of the last string written, which a code
+                // for the entry being made needs, also when it is the first code of a later call.
                 bool flag;
                 do
                 {
